@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using BelreTo.FlowEditor.Commands;
 using BelreTo.FlowEditor.Execution;
 using BelreTo.FlowEditor.Models;
 using BelreTo.FlowEditor.Services;

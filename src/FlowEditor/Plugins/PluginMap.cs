@@ -1,4 +1,3 @@
-using MahApps.Metro.IconPacks;
 using Prism.Mvvm;
 using System;
 using BelreTo.FlowEditor.Models;

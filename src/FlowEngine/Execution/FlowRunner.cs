@@ -164,7 +164,7 @@ namespace BelreTo.FlowEngine.Execution
             _draining = false;
             _runCts = new CancellationTokenSource();
 
-            var success = true;
+            var success = false;
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
@@ -185,7 +185,7 @@ namespace BelreTo.FlowEngine.Execution
                 _draining = false;
                 IsRunning = false;
                 // Statistics are recorded in finally, so a cancelled or throwing run is still
-                // counted, with success left true when WhenAll threw.
+                // counted, as NG when WhenAll threw.
                 RunStatistics.Instance.AddRun(success, sw.ElapsedMilliseconds);
                 RunCompleted?.Invoke();
             }
@@ -257,11 +257,13 @@ namespace BelreTo.FlowEngine.Execution
 
         /// <summary>
         /// Stop may be called from any thread; it clears IsRunning at once, while the running
-        /// method's finally block clears it again later.
+        /// method's finally block clears it again later. A run still winding down is marked as
+        /// draining until that finally block clears it.
         /// </summary>
         public void Stop()
         {
             _runCts?.Cancel();
+            if (IsRunning) _draining = true;
             IsRunning = false;
             try { ResultRegistry.Main.ClearAllFlows(); } catch { }
             // 强制回收一轮，释放已取消流程残留的对象。
@@ -303,6 +305,10 @@ namespace BelreTo.FlowEngine.Execution
             {
                 AppLogger.Error($"流程执行异常: {tab.Name}", ex, "FlowRunner");
                 return false;
+            }
+            finally
+            {
+                SetEditorRunning(editorVm, false);
             }
         }
 
