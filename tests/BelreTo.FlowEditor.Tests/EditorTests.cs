@@ -45,6 +45,8 @@ namespace BelreTo.FlowEditor.Tests
             Assert.Equal("流程11", tab.Name);
             Assert.Equal("流程11", tab.Graph.GraphName);
             Assert.All(tab.Graph.Nodes, n => Assert.Equal("流程11", n.PluginModel.GetModel.FlowName));
+            tab.Graph.Nodes[0].NodeName = "定位点";
+            Assert.Equal("定位点", tab.Graph.Nodes[0].PluginModel.GetModel.NodeName);
             Assert.True(tab.EditorVm.IsDirty);
             Assert.True(shell.HasUnsavedChanges);
         }
