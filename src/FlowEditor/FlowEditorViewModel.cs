@@ -70,17 +70,26 @@ namespace BelreTo.FlowEditor
             return FlowFileStore.Save(Graph, path);
         }
 
-        /// <summary>
-        /// 从 .aas 文件导入节点与连线：保留本图身份（GraphId/GraphName/Registry），节点按本图重新初始化并重映射连线。
-        /// </summary>
+        /// <summary>从 .aas 文件导入节点与连线，并标记为未保存。</summary>
         public bool ImportFlow(string path)
         {
             var loaded = FlowFileStore.Load(path);
             if (loaded == null) return false;
+            ReplaceGraphContent(loaded);
+            MarkDirty();
+            return true;
+        }
 
+        /// <summary>
+        /// 用读入的图替换本图的节点与连线：保留本图身份（GraphId/GraphName/Registry），
+        /// 节点按本图重新初始化并把连线重映射到新 ID，最后触发 GraphDataChanged。
+        /// </summary>
+        internal void ReplaceGraphContent(FlowGraph loaded)
+        {
             var idMap = new Dictionary<string, string>();
             foreach (var node in loaded.Nodes)
             {
+                // InitializeNode 会换新 ID，先记下旧 ID 以便重映射连线（A→B 变为 A'→B'）。
                 var oldId = node.NodeId;
                 node.InitializeNode(Graph.GraphId, Graph.GraphName, Graph.Registry);
                 if (!string.IsNullOrEmpty(oldId)) idMap[oldId] = node.NodeId;
@@ -97,8 +106,6 @@ namespace BelreTo.FlowEditor
             foreach (var c in loaded.Connections) Graph.Connections.Add(c);
 
             GraphDataChanged?.Invoke(Graph, null);
-            MarkDirty();
-            return true;
         }
 
         // 文件对话框只在命令方法里创建，类本身不依赖 WPF 即可加载。

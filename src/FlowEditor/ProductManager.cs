@@ -567,39 +567,9 @@ namespace BelreTo.FlowEditor
                     graph.GraphId = existingGraph.GraphId;       // 保留实例身份
                     graph.GraphName = existingGraph.GraphName;
 
-                    // 节点初始化 + ID 重映射
-                    var idMap = new Dictionary<string, string>();
-                    foreach (var node in graph.Nodes)
-                    {
-                        var oldId = node.NodeId;
-                        // InitializeNode may give the node a new id, so oldId is recorded first to
-                        // rewire the connections. For example, a saved link A→B becomes A'→B'
-                        // after both nodes are initialized.
-                        node.InitializeNode(existingGraph.GraphId, existingGraph.GraphName, existingGraph.Registry);
-                        if (!string.IsNullOrEmpty(oldId)) idMap[oldId] = node.NodeId;
-                    }
-
-                    if (graph.Connections != null && idMap.Count > 0)
-                    {
-                        foreach (var conn in graph.Connections)
-                        {
-                            if (idMap.TryGetValue(conn.SourceNodeId, out var newSource))
-                                conn.SourceNodeId = newSource;
-                            if (idMap.TryGetValue(conn.TargetNodeId, out var newTarget))
-                                conn.TargetNodeId = newTarget;
-                        }
-                    }
-
-                    // 把新节点/新连接内容填进 Graph 实例(保留实例本身,只换内容)
-                    existingGraph.Nodes.Clear();
-                    foreach (var n in graph.Nodes) existingGraph.Nodes.Add(n);
-                    existingGraph.Connections.Clear();
-                    // Connections are copied without a null check; when graph.Connections is null
-                    // this throws, and the outer catch returns null for the whole flow.
-                    foreach (var c in graph.Connections) existingGraph.Connections.Add(c);
-
-                    // 触发 UI 重建连线等
-                    tab.EditorVm.GraphDataChanged?.Invoke(existingGraph, null);
+                    // 节点按本图初始化、连线重映射后填进 Graph 实例(保留实例本身,只换内容),并触发 UI 重建;
+                    // graph.Connections 为 null 时抛出,由外层 catch 返回 null。
+                    tab.EditorVm.ReplaceGraphContent(graph);
 
                     // 刚加载完成的流程没有用户编辑过程,必须从干净基线开始。
                     tab.EditorVm?.MarkClean();
