@@ -21,13 +21,14 @@ namespace BelreTo.FlowEditor
             get => _activeTab;
             set
             {
-                // The old tab is cleared before SetProperty, so reassigning the same tab leaves it
-                // inactive; only a real change re-marks it and refreshes ActiveEditorVm.
-                if (_activeTab != null) _activeTab.IsActive = false;
+                // Only a real change clears the old tab, re-marks the new one and refreshes
+                // ActiveEditorVm; reassigning the same tab leaves it active.
+                if (_activeTab != null && _activeTab != value) _activeTab.IsActive = false;
                 if (SetProperty(ref _activeTab, value))
                 {
                     if (_activeTab != null) _activeTab.IsActive = true;
                     RaisePropertyChanged("ActiveEditorVm");
+                    ImportFlowCommand?.RaiseCanExecuteChanged();
                 }
             }
         }
@@ -50,7 +51,10 @@ namespace BelreTo.FlowEditor
                 // Only a real change pushes the flag to every tab editor; tabs added later must
                 // have it applied separately.
                 if (SetProperty(ref _isReadOnly, value))
+                {
                     ApplyReadOnlyToTabs();
+                    ImportFlowCommand?.RaiseCanExecuteChanged();
+                }
             }
         }
 
@@ -235,9 +239,13 @@ namespace BelreTo.FlowEditor
 
         private void SaveAllModifiedTabs()
         {
-            foreach (var tab in FlowTabs)
-                if (tab.EditorVm != null && tab.EditorVm.IsDirty)
-                    ProductManager.Instance.SaveFlow(ProductManager.Instance.CurrentProductName, tab);
+            // 页签增删/重命名后整体保存（新增的流程写盘、已关闭或改名前的流程文件删除），否则只保存有修改的页签。
+            if (_structureChanged)
+                ProductManager.Instance.SaveAllFlows(ProductManager.Instance.CurrentProductName, FlowTabs);
+            else
+                foreach (var tab in FlowTabs)
+                    if (tab.EditorVm != null && tab.EditorVm.IsDirty)
+                        ProductManager.Instance.SaveFlow(ProductManager.Instance.CurrentProductName, tab);
             // Every tab is marked clean after saving, including the structure flag.
             MarkAllClean();
         }
@@ -268,6 +276,8 @@ namespace BelreTo.FlowEditor
             // not break the loop.
             foreach (var tab in System.Linq.Enumerable.ToList(FlowRunner.Instance.RunTabs))
                 FlowTabs.Add(tab);
+            // 新挂载的运行 Tab 沿用当前只读状态（监控中重新发布的 Tab 同样只读）。
+            ApplyReadOnlyToTabs();
             if (FlowTabs.Count > 0) ActiveTab = FlowTabs[0];
         }
 
@@ -387,8 +397,9 @@ namespace BelreTo.FlowEditor
                 node.FlowName = newName;
             }
             // Also sets the editor dirty so the rename counts as unsaved and is included in
-            // saving.
+            // saving; as a structure change the file under the old name is removed on save.
             tab.EditorVm?.MarkDirty();
+            _structureChanged = true;
         }
 
         public void OpenTabProperties(FlowTabItem tab)

@@ -89,18 +89,19 @@ namespace BelreTo.FlowEditor
                     }
                 }
             }
-            catch { }
-            // A missing, unreadable or empty (null-deserializing) file all give a default meta, so
-            // callers never receive null from here.
+            // An unreadable file gives null, so no caller saves a default meta over the stored
+            // settings.
+            catch { return null; }
+            // A missing or empty (null-deserializing) file gives a default meta.
             return new ProductMeta { Name = productName };
         }
 
-        /// <summary>保存产品元数据 product.json。</summary>
-        public void SaveProductMeta(ProductMeta meta)
+        /// <summary>保存产品元数据 product.json。写入失败返回 false。</summary>
+        public bool SaveProductMeta(ProductMeta meta)
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(meta.Name)) return;
+                if (string.IsNullOrWhiteSpace(meta.Name)) return false;
                 var dir = Path.Combine(ProductsPath, meta.Name);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 var path = GetProductMetaPath(meta.Name);
@@ -111,8 +112,9 @@ namespace BelreTo.FlowEditor
                 meta.HomeFrameShowDot = "";
                 var json = JsonConvert.SerializeObject(meta, Formatting.Indented);
                 File.WriteAllText(path, json);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>
@@ -187,7 +189,7 @@ namespace BelreTo.FlowEditor
                 Directory.CreateDirectory(dir);
 
                 var meta = new ProductMeta { Name = safeName, Sequence = sequence };
-                SaveProductMeta(meta);
+                if (!SaveProductMeta(meta)) return false;
 
                 RaiseProductListChanged();
                 return true;
@@ -210,6 +212,7 @@ namespace BelreTo.FlowEditor
                 // deleted folder, because the empty-name guards in the save methods return early.
                 if (CurrentProductName == productName) CurrentProductName = "";
                 if (RunProductName == productName) RunProductName = "";
+                if (GlobalVarsOwnerProduct == productName) GlobalVarsOwnerProduct = "";
 
                 RaiseProductListChanged();
                 return true;
@@ -219,7 +222,7 @@ namespace BelreTo.FlowEditor
 
         /// <summary>
         /// 重命名产品。
-        /// 更新 product.json 中的 Name 字段和 CurrentProductName/RunProductName。
+        /// 更新 product.json 中的 Name 字段和 CurrentProductName/RunProductName/GlobalVarsOwnerProduct。
         /// </summary>
         public bool RenameProduct(string oldName, string newName)
         {
@@ -257,6 +260,9 @@ namespace BelreTo.FlowEditor
                 // same answer before and after.
                 if (RunProductName == oldName)
                     RunProductName = safeNewName;
+                // 全局变量的归属产品也跟随，之后保存变量写入新目录。
+                if (GlobalVarsOwnerProduct == oldName)
+                    GlobalVarsOwnerProduct = safeNewName;
 
                 RaiseProductListChanged();
                 return true;
@@ -270,8 +276,7 @@ namespace BelreTo.FlowEditor
             var meta = LoadProductMeta(productName);
             if (meta == null) return false;
             meta.Sequence = sequence;
-            SaveProductMeta(meta);
-            return true;
+            return SaveProductMeta(meta);
         }
 
         /// <summary>
@@ -290,7 +295,7 @@ namespace BelreTo.FlowEditor
         public bool SaveHomeFrameConfig(ProductMeta meta)
         {
             if (meta == null || string.IsNullOrWhiteSpace(meta.Name)) return false;
-            SaveProductMeta(meta);
+            if (!SaveProductMeta(meta)) return false;
             HomeFrameConfigChanged?.Invoke();
             return true;
         }
@@ -501,10 +506,12 @@ namespace BelreTo.FlowEditor
                 // deleted after the export, so flows closed in the editor are removed from disk.
                 var currentNames = new HashSet<string>(tabs.Select(t => t.Name), StringComparer.OrdinalIgnoreCase);
 
+                // 任一流程导出失败时返回 false，调用方据此保留未保存标记。
+                bool allExported = true;
                 foreach (var tab in tabs)
                 {
                     var flowPath = Path.Combine(productDir, tab.Name + FlowExtension);
-                    tab.EditorVm?.ExportFlow(tab.Name, flowPath);
+                    if (!(tab.EditorVm?.ExportFlow(tab.Name, flowPath) ?? false)) allExported = false;
                 }
 
                 foreach (var aasFile in Directory.GetFiles(productDir, "*.aas"))
@@ -519,9 +526,11 @@ namespace BelreTo.FlowEditor
                 }
 
                 SaveFlowMetaMap(productName, tabs);
-                // 全局变量作为产品级配置与所有流程一起落盘。
-                BelreTo.Communication.GlobalVariableManager.Instance.SaveSnapshot(GetGlobalVarsPath(productName));
-                return true;
+                // 全局变量作为产品级配置与所有流程一起落盘；内存中的变量属于别的产品（如另一运行产品）时不写，
+                // 以免覆盖本产品的变量。
+                if (string.IsNullOrEmpty(GlobalVarsOwnerProduct) || GlobalVarsOwnerProduct == productName)
+                    BelreTo.Communication.GlobalVariableManager.Instance.SaveSnapshot(GetGlobalVarsPath(productName));
+                return allExported;
             }
             catch { return false; }
         }

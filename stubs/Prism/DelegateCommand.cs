@@ -10,7 +10,7 @@ namespace Prism.Commands
         private readonly Action _execute;
         private readonly Func<bool> _canExecute;
 
-        public event EventHandler CanExecuteChanged { add { } remove { } }
+        public event EventHandler CanExecuteChanged;
 
         public DelegateCommand(Action execute) : this(execute, () => true) { }
 
@@ -23,6 +23,9 @@ namespace Prism.Commands
         public void Execute() => _execute();
 
         public bool CanExecute() => _canExecute();
+
+        /// <summary>通知绑定方重新询问 CanExecute。</summary>
+        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 
         void ICommand.Execute(object parameter) => Execute();
 

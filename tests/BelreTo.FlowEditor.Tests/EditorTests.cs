@@ -56,7 +56,10 @@ namespace BelreTo.FlowEditor.Tests
         {
             var shell = NewShell();
             shell.AddFlow();
+            int raised = 0;
+            shell.ImportFlowCommand.CanExecuteChanged += (s, e) => raised++;
             shell.IsReadOnly = true;
+            Assert.Equal(1, raised);
             shell.AddFlow();
             Assert.Equal(2, shell.FlowTabs.Count);
             Assert.All(shell.FlowTabs, t => Assert.True(t.EditorVm.IsReadOnly));
@@ -65,6 +68,8 @@ namespace BelreTo.FlowEditor.Tests
             Assert.False(shell.IsMonitorOptionAvailable);
             shell.IsReadOnly = false;
             Assert.All(shell.FlowTabs, t => Assert.False(t.EditorVm.IsReadOnly));
+            shell.ActiveTab = shell.FlowTabs[0];
+            Assert.Equal(3, raised);
         }
 
         [Fact]

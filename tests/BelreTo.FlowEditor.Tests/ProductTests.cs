@@ -51,10 +51,15 @@ namespace BelreTo.FlowEditor.Tests
             Assert.Equal(renamed, PM.CurrentProductName);
             Assert.Equal(renamed, PM.RunProductName);
             Assert.Equal(987654, PM.LoadProductMeta(renamed).Sequence);
+            Assert.True(PM.SaveGlobalVarsForOwner());
+            Assert.True(File.Exists(PM.GetGlobalVarsPath(renamed)));
+            Assert.False(Directory.Exists(PM.GetProductPath(a)));
 
             Assert.True(PM.DeleteProduct(renamed));
             Assert.True(PM.DeleteProduct(b));
             Assert.Equal("", PM.CurrentProductName);
+            Assert.False(PM.SaveGlobalVarsForOwner());
+            Assert.DoesNotContain(renamed, PM.GetProductList());
             Assert.DoesNotContain(b, PM.GetProductList());
         }
 
@@ -95,12 +100,22 @@ namespace BelreTo.FlowEditor.Tests
             PM.SaveProductMeta(new ProductModels.ProductMeta { Name = p, Description = "改" });
             Assert.Equal(stamp1, PM.GetProductFlowStamp(p));
 
+            PM.LoadProductGlobalVars(p);
+            GlobalVariableManager.Instance.Variables.Add(new GlobalVariable { Name = "阈值" });
             Assert.True(PM.SaveAllFlows(p, new[] { TwoNodeTab("定位"), TwoNodeTab("输出") }));
             Assert.Equal(new[] { "定位", "输出" }, PM.GetFlowFiles(p));
             Assert.Equal(2, PM.LoadFlowMetaMap(p).Count);
             Assert.True(File.Exists(PM.GetGlobalVarsPath(p)));
             Assert.NotEqual(stamp1, PM.GetProductFlowStamp(p));
+
+            var unsaved = TwoNodeTab("不可保存");
+            unsaved.Graph.Nodes[0].PluginModel = new UnsavedPlugin();
+            var other = Flows.NewProduct();
+            PM.LoadProductGlobalVars(other);
+            Assert.False(PM.SaveAllFlows(p, new[] { TwoNodeTab("定位"), unsaved }));
+            Assert.Contains("阈值", File.ReadAllText(PM.GetGlobalVarsPath(p)));
             PM.DeleteProduct(p);
+            PM.DeleteProduct(other);
         }
 
         [Fact]
@@ -201,6 +216,13 @@ namespace BelreTo.FlowEditor.Tests
             Assert.Equal("A", loaded.Nodes[0].Model().NodeName);
             Assert.Equal(graph.GraphId, loaded.GraphId);
             File.Delete(path);
+        }
+
+        /// <summary>未标 [Serializable] 的插件，流程文件无法保存它。</summary>
+        private class UnsavedPlugin : Plugins.BasePlugin<ValueModel>
+        {
+            public override NodeRunStatus PluginRun(System.Threading.CancellationToken token, out System.Collections.Generic.Dictionary<string, object> results)
+                => throw new System.NotSupportedException();
         }
 
         /// <summary>把 ValueModel 写成旧版本的类型名。</summary>

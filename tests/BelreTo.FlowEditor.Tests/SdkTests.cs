@@ -66,6 +66,12 @@ namespace BelreTo.FlowEditor.Tests
             bound.Formula = "&{源.无}";
             Assert.Equal(9, plugin.GetValue(bound));
             Assert.Equal("3", plugin.GetResolve(new PropertyGridLib.Controls.FormulaBound<object> { Formula = "&{源.数}" }));
+
+            registry.SetResult(graph.GraphId, "n", "源", new Dictionary<string, object> { ["字"] = "abc" });
+            plugin.Model.Input = new PropertyGridLib.Controls.FormulaBound<int> { Formula = "&{源.字}" };
+            Assert.Equal(NodeRunStatus.Failed, plugin.Run(default));
+            Assert.False(plugin.LastResults.ContainsKey("值"));
+            Assert.Contains("abc", (string)plugin.LastResults["Error"]);
         }
     }
 }

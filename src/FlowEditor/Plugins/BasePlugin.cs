@@ -194,15 +194,15 @@ namespace BelreTo.FlowEditor.Plugins
             NodeRunStatus result;
             try
             {
-                // If PluginRun throws, LastResults keeps its previous value because the assignment
-                // below is skipped.
                 result = PluginRun(token, out Dictionary<string, object> ret);
                 LastResults = ret;
                 IsSuccess = result;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // The exception is swallowed; callers see only the Failed status.
+                // 异常记入日志，并以只含 Error 的结果替换上次的输出，读取方不会看到旧数据。
+                LastResults = new Dictionary<string, object> { ["Error"] = Model?.FlowName + ex.Message };
+                AppLogger.Error($"插件运行异常: {Model?.NodeName}", ex, "BasePlugin");
                 IsSuccess = NodeRunStatus.Failed;
                 result = NodeRunStatus.Failed;
             }
