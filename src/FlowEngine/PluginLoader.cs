@@ -23,7 +23,7 @@ namespace BelreTo.FlowEngine
         private readonly List<PluginDescriptor> _descriptors = new List<PluginDescriptor>();
         private readonly Dictionary<string, PluginDescriptor> _byName
             = new Dictionary<string, PluginDescriptor>(StringComparer.OrdinalIgnoreCase);
-        private bool _loaded = false;
+        private volatile bool _loaded = false;
 
         /// <summary>
         /// The Lazy is thread-safe, so only one shared instance is built. The public constructor
@@ -71,12 +71,12 @@ namespace BelreTo.FlowEngine
         public void LoadFrom(string pluginsPath)
         {
             // Checked twice around the lock: the first call wins, and later calls do nothing, even
-            // with another path. _loaded is set before scanning, so a failed scan is not retried.
+            // with another path. _loaded is set only after scanning, so a second caller waits on
+            // the lock until the descriptors are complete.
             if (_loaded) return;
             lock (_scanLock)
             {
                 if (_loaded) return;
-                _loaded = true;
 
                 // 插件放在插件目录及其任意子目录中（连同它的依赖库）即可被发现。
                 if (Directory.Exists(pluginsPath))
@@ -128,6 +128,7 @@ namespace BelreTo.FlowEngine
                 }
 
                 AppLogger.Info($"插件加载完成，共 {_descriptors.Count} 个流程节点插件", "插件加载");
+                _loaded = true;
             }
         }
 
@@ -223,12 +224,14 @@ namespace BelreTo.FlowEngine
             if (desc == null) return null;
             return new NodePluginInfo
             {
-                PluginId = desc.DisplayName,
+                PluginId = GuidGenerator.GenerateGuidFromValue(desc.DisplayName).ToString(),
                 DisplayName = desc.DisplayName,
                 Category = desc.NodeShape,
                 IconGeometry = desc.IconGeometry,
                 Description = desc.Attribute.Description,
                 Group = desc.Category,
+                IsSubFlowNode = desc.IsSubFlowNode,
+                VisionCategory = desc.VisionCategory,
             };
         }
 
@@ -237,7 +240,7 @@ namespace BelreTo.FlowEngine
         {
             // Looks only at top-level tabs, matched by GraphName. Returns the plugin model of the
             // first connected target that still exists.
-            var flow = FlowTabs.FirstOrDefault(x => x.Graph.GraphName == flowName)?.Graph;
+            var flow = FlowTabs.FirstOrDefault(x => x.Graph?.GraphName == flowName)?.Graph;
             var nextNodeIds = flow?.Connections?.Where(c => c.SourceNodeId == nodeId).ToList();
             if (nextNodeIds == null) return null;
             foreach (var conn in nextNodeIds)
@@ -258,7 +261,7 @@ namespace BelreTo.FlowEngine
             try
             {
                 // 优先匹配主流程；主流程找不到时再在子流程（XxGroup 节点内的流程）中查找。
-                var flow = FlowTabs.FirstOrDefault(x => x.Graph.GraphId == flowId)?.Graph
+                var flow = FlowTabs.FirstOrDefault(x => x.Graph?.GraphId == flowId)?.Graph
                            ?? FindSubGraph(FlowTabs, flowId);
                 // An unknown flow id gives an empty list, never null, and so does any exception
                 // below.

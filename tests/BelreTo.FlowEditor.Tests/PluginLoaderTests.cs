@@ -23,7 +23,8 @@ namespace BelreTo.FlowEditor.Tests
             var info = loader.GetAllPluginInfos().Single(i => i.DisplayName == "Test.Value");
             Assert.Equal((NodeCategory.Decision, FlowEditor.Plugins.PluginCategory.逻辑判断, "测试值"), (info.Category, info.Group, info.Description));
             Assert.Equal(GuidGenerator.GenerateGuidFromValue("Test.Value").ToString(), info.PluginId);
-            Assert.Equal("Test.Value", loader.GetPluginInfo("test.value").PluginId);
+            var byName = loader.GetPluginInfo("test.value");
+            Assert.Equal((info.PluginId, FlowEditor.Plugins.VisionPlugin.几何测量), (byName.PluginId, byName.VisionCategory));
 
             int count = loader.Descriptors.Count;
             loader.LoadFrom(AppContext.BaseDirectory);

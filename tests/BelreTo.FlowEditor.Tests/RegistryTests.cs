@@ -83,7 +83,12 @@ namespace BelreTo.FlowEditor.Tests
                 var sub = new FlowGraph();
                 sub.Nodes.Add(Flows.Node("内1"));
                 loader.SetGroupPluginModel = sub;
-                Assert.Equal(new[] { "Gloab", "内1" }, Tree(provider, null).Select(t => t.Header));
+                var parent = new GroupModel();
+                parent.ModuleInputs.Add(new ModuleInput { InputName = "批次", DataType = "String" });
+                loader.ParentGroupModel = parent;
+                var inner = Tree(provider, null);
+                Assert.Equal(new[] { "输入", "Gloab", "内1" }, inner.Select(t => t.Header));
+                Assert.Equal("&{输入.批次}", inner[0].Children.Single().Formula);
                 loader.SetGroupPluginModel = null;
 
                 loader.ParentGroupModel = b.PluginModel.GetModel;

@@ -24,7 +24,7 @@ namespace BelreTo.FlowEditor.Tests
 
     /// <summary>产出 值 = Input + Add；状态、分支由模型决定。</summary>
     [Serializable]
-    [Plugin("Test.Value", PluginCategory.逻辑判断, typeof(ValueModel), NodeShape = NodeCategory.Decision, Description = "测试值")]
+    [Plugin("Test.Value", PluginCategory.逻辑判断, typeof(ValueModel), NodeShape = NodeCategory.Decision, Description = "测试值", VisionCategory = VisionPlugin.几何测量)]
     public class ValuePlugin : BasePlugin<ValueModel>
     {
         public static CancellationTokenSource CancelOnRun;
@@ -49,6 +49,14 @@ namespace BelreTo.FlowEditor.Tests
     public class GroupModel : BasePluginModel
     {
         public FlowGraph SubGraph { get; set; } = new FlowGraph { GraphName = "子流程" };
+        public List<ModuleInput> ModuleInputs { get; set; } = new List<ModuleInput>();
+    }
+
+    [Serializable]
+    public class ModuleInput
+    {
+        public string InputName { get; set; }
+        public string DataType { get; set; }
     }
 
     [Serializable]

@@ -50,7 +50,8 @@ namespace BelreTo.FlowEngine.Execution
         private bool _isRunning;
         /// <summary>
         /// Checked together with IsRunning so a new run cannot start while the previous run's flow
-        /// sessions are still being released.
+        /// sessions are still being released; also held while a run is being prepared, so two
+        /// callers arriving together cannot both start.
         /// </summary>
         private volatile bool _draining;   // 本次运行的流程会话尚未释放
         public bool IsRunning
@@ -81,15 +82,15 @@ namespace BelreTo.FlowEngine.Execution
         public bool LoadRunProduct(string productName)
         {
             if (string.IsNullOrWhiteSpace(productName)) return false;
-            // Cancels any run first, so no executor is still using the tabs that are about to be
-            // disposed.
+            // Cancels any run first. A run still winding down keeps using its tabs, so it releases
+            // them itself when it ends instead of having them disposed here.
             Stop();
 
             // RunTabs is swapped for an empty list before disposal, so nothing enumerating RunTabs
             // meanwhile sees disposed tabs.
             var oldTabs = RunTabs;
             RunTabs = new List<FlowTabItem>();
-            ProductManager.DisposeFlowTabs(oldTabs);
+            if (!_draining) ProductManager.DisposeFlowTabs(oldTabs);
 
             ProductManager.Instance.LoadProductToRun(productName);
             RunProductName = productName;
@@ -148,14 +149,21 @@ namespace BelreTo.FlowEngine.Execution
         /// <summary>运行一次：并发执行全部主流程，全部成功才算成功。</summary>
         public async Task<bool> RunOnceAsync()
         {
-            // A heartbeat arriving mid-run is dropped here rather than queued.
-            if (IsRunning || _draining) return false;
+            // A heartbeat arriving mid-run is dropped here rather than queued. The check and the
+            // claim share the lock, so of two heartbeats arriving together only one goes on.
+            lock (_sync)
+            {
+                if (_isRunning || _draining) return false;
+                _draining = true;
+            }
             RefreshRunTabsIfChanged();
+            var runTabs = RunTabs;
 
             // Only MainFlow tabs run here; EventTrigger tabs are left for external events.
-            var mains = RunTabs.Where(t => t.TriggerType == TriggerType.MainFlow).ToList();
+            var mains = runTabs.Where(t => t.TriggerType == TriggerType.MainFlow).ToList();
             if (mains.Count == 0)
             {
+                _draining = false;
                 RunStatistics.Instance.Log("未加载运行产品或产品中没有主流程");
                 return false;
             }
@@ -182,6 +190,8 @@ namespace BelreTo.FlowEngine.Execution
                 sw.Stop();
                 _runCts?.Dispose();
                 _runCts = null;
+                // A product loaded while this run wound down left the run's tabs to be released here.
+                if (RunTabs != runTabs) ProductManager.DisposeFlowTabs(runTabs);
                 _draining = false;
                 IsRunning = false;
                 // Statistics are recorded in finally, so a cancelled or throwing run is still
@@ -198,14 +208,20 @@ namespace BelreTo.FlowEngine.Execution
         /// </summary>
         public async Task RunLoopAsync()
         {
-            if (IsRunning || _draining) return;
+            lock (_sync)
+            {
+                if (_isRunning || _draining) return;
+                _draining = true;
+            }
             // Unlike RunOnceAsync, loop mode always reloads the flow set, even when the stamp is
             // unchanged.
             RefreshRunTabs();
+            var runTabs = RunTabs;
 
-            var mains = RunTabs.Where(t => t.TriggerType == TriggerType.MainFlow).ToList();
+            var mains = runTabs.Where(t => t.TriggerType == TriggerType.MainFlow).ToList();
             if (mains.Count == 0)
             {
+                _draining = false;
                 RunStatistics.Instance.Log("未加载运行产品或产品中没有主流程");
                 return;
             }
@@ -227,6 +243,7 @@ namespace BelreTo.FlowEngine.Execution
             {
                 _runCts?.Dispose();
                 _runCts = null;
+                if (RunTabs != runTabs) ProductManager.DisposeFlowTabs(runTabs);
                 _draining = false;
                 IsRunning = false;
                 RunStatistics.Instance.Log("运行已停止");

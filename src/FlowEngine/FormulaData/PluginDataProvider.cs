@@ -27,7 +27,7 @@ namespace BelreTo.FlowEngine.FormulaData
             try
             {
                 string findId;
-                string groupNodeNameForInner = PluginLoader.Instance.SelectFlow.NodeName;
+                string groupNodeNameForInner = PluginLoader.Instance.SelectFlow?.NodeName;
                 FlowGraph innerGraph = null;
 
                 if (PluginLoader.Instance.SetGroupPluginModel != null)
@@ -37,7 +37,7 @@ namespace BelreTo.FlowEngine.FormulaData
                     groupNodeNameForInner = PluginLoader.Instance.SetGroupPluginModel.GraphName;
                     innerGraph = PluginLoader.Instance.SetGroupPluginModel;
                 }
-                else if (PluginLoader.Instance.SelectFlow.ToolName == "组合模块")
+                else if (PluginLoader.Instance.SelectFlow?.ToolName == "组合模块")
                 {
                     // 父级：用组合模块节点本身的 FlowId（FlowId == NodeId）查
                     findId = PluginLoader.Instance.SelectFlow.NodeId;
@@ -45,7 +45,7 @@ namespace BelreTo.FlowEngine.FormulaData
                 else
                 {
                     // 普通节点：用当前 Tab 的 FlowId 查
-                findId = PluginLoader.Instance.SelectFlow.FlowId;
+                findId = PluginLoader.Instance.SelectFlow?.FlowId;
                     var innerTab = PluginLoader.Instance.FlowTabs.FirstOrDefault(t => t.Graph?.GraphId == findId);
                     innerGraph = innerTab?.Graph;
                     // 组合模块在子 Tab 中时，主 FlowTabs 无法匹配子图 ID，需递归搜寻
@@ -173,7 +173,7 @@ namespace BelreTo.FlowEngine.FormulaData
                 // ------------------------------------------------------------------
                 try
                 {
-                    if (PluginLoader.Instance.SetGroupPluginModel == null)
+                    if (PluginLoader.Instance.SetGroupPluginModel != null)
                     {
                         var inputsNode = BuildInputsNode(propertyItem);
                     if (inputsNode != null && inputsNode.Children.Count > 0)
