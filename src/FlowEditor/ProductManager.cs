@@ -432,7 +432,7 @@ namespace BelreTo.FlowEditor
                             // For a duplicate name the later entry wins; entries without a name
                             // are dropped.
                             map[meta.Name] = meta;
-                            AppLogger.Info($"LoadFlowMeta: {meta.Name} TriggerType={meta.TriggerType} (int={(int)meta.TriggerType})", "ProductManager");
+                            AppLogger.Info($"LoadFlowMeta: {meta.Name} TriggerType={meta.TriggerType} (int={meta.TriggerType})", "ProductManager");
                         }
                     }
                 }

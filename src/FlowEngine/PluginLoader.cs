@@ -144,7 +144,7 @@ namespace BelreTo.FlowEngine
             {
                 // When some types fail to load, the ones that did load are kept, so one missing
                 // dependency does not hide every plugin in the assembly.
-                types = (ex.Types ?? Array.Empty<Type>()).Where(t => t != null).ToArray() ?? Type.EmptyTypes;
+                types = (ex.Types ?? Array.Empty<Type>()).Where(t => t != null).ToArray();
             }
             catch
             {

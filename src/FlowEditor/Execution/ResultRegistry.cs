@@ -189,8 +189,7 @@ namespace BelreTo.FlowEditor.Execution
                 }
                 else
                 {
-                    object v = GetValue(FlowId, nodeId, prop);
-                    return v;
+                    return GetValue(FlowId, nodeId, prop);
                 }
             }
             else if (match2.Success)

@@ -219,8 +219,7 @@ namespace BelreTo.FlowEditor.Plugins
             // A null binding yields default(T), not formula.Value.
             if (formula == null) return default;
 
-            object resolvedValue = new object();
-            resolvedValue = RegistryOrDebug.ResolveFormula(GetModel.FlowId, formula.Formula);
+            object resolvedValue = RegistryOrDebug.ResolveFormula(GetModel.FlowId, formula.Formula);
             // A null or empty resolution falls back to the binding's direct value.
             if (resolvedValue == null || resolvedValue.ToString() == "")
                 return formula.Value;
@@ -240,8 +239,7 @@ namespace BelreTo.FlowEditor.Plugins
         public object GetResolve(FormulaBound<object> formula)
         {
             if (formula == null) return null;
-            object resolvedValue = new object();
-            resolvedValue = RegistryOrDebug.ResolveFormula(GetModel.FlowId, formula.Formula);
+            object resolvedValue = RegistryOrDebug.ResolveFormula(GetModel.FlowId, formula.Formula);
             // An empty string counts as unresolved, the same as null.
             if (resolvedValue == null || resolvedValue.ToString() == "")
                 return formula.Value;
