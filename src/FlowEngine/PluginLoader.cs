@@ -241,9 +241,9 @@ namespace BelreTo.FlowEngine
             // Looks only at top-level tabs, matched by GraphName. Returns the plugin model of the
             // first connected target that still exists.
             var flow = FlowTabs.FirstOrDefault(x => x.Graph?.GraphName == flowName)?.Graph;
-            var nextNodeIds = flow?.Connections?.Where(c => c.SourceNodeId == nodeId).ToList();
-            if (nextNodeIds == null) return null;
-            foreach (var conn in nextNodeIds)
+            var nextConnections = flow?.Connections?.Where(c => c.SourceNodeId == nodeId).ToList();
+            if (nextConnections == null) return null;
+            foreach (var conn in nextConnections)
             {
                 FlowNode nextNode = flow?.GetNode(conn.TargetNodeId);
                 if (nextNode != null)
@@ -269,8 +269,8 @@ namespace BelreTo.FlowEngine
 
                 // Targets come in Connections order, and connections to nodes missing from the
                 // graph are skipped.
-                var nextNodeIds = flow.Connections.Where(c => c.SourceNodeId == nodeId).ToList();
-                foreach (var conn in nextNodeIds)
+                var nextConnections = flow.Connections.Where(c => c.SourceNodeId == nodeId).ToList();
+                foreach (var conn in nextConnections)
                 {
                     FlowNode nextNode = flow.GetNode(conn.TargetNodeId);
                     if (nextNode != null)

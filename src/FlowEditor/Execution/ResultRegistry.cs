@@ -59,7 +59,7 @@ namespace BelreTo.FlowEditor.Execution
 
         // ── 基础读写 ──────────────────────────────────────────────────────────
 
-        public void SetResult(string graphId, string nodeid, string nodeName,
+        public void SetResult(string graphId, string nodeId, string nodeName,
             Dictionary<string, object> results)
         {
             // Results are keyed by nodeName, and a later call for the same node replaces its whole
@@ -165,46 +165,46 @@ namespace BelreTo.FlowEditor.Execution
 
         }
         // 解析属性绑定公式
-        public object ResolveFormula(string FlowId, string formula)
+        public object ResolveFormula(string graphId, string formula)
         {
-            // A formula is &{node.prop}, read from FlowId, or &{flow.node.prop}, read from the
+            // A formula is &{node.prop}, read from graphId, or &{flow.node.prop}, read from the
             // named flow, and no segment may contain '.' or '}'. For example, "&{Camera1.Image}"
-            // returns GetValue(FlowId, "Camera1", "Image"). Any other text comes back unchanged as
+            // returns GetValue(graphId, "Camera1", "Image"). Any other text comes back unchanged as
             // a literal. A well-formed formula with no stored value gives null.
             if (string.IsNullOrEmpty(formula)) return formula;
-            string pattern = @"^&\{(?<node>[^\.}]+)\.(?<prop>[^\.}]+)\}$";
-            string pattern2 = @"^&\{(?<flow>[^\.}]+)\.(?<node>[^\.}]+)\.(?<prop>[^\.}]+)\}$";
-            var match = Regex.Match(formula, pattern);
-            var match2 = Regex.Match(formula, pattern2);
+            string nodePattern = @"^&\{(?<node>[^\.}]+)\.(?<prop>[^\.}]+)\}$";
+            string flowPattern = @"^&\{(?<flow>[^\.}]+)\.(?<node>[^\.}]+)\.(?<prop>[^\.}]+)\}$";
+            var nodeMatch = Regex.Match(formula, nodePattern);
+            var flowMatch = Regex.Match(formula, flowPattern);
  
-            if (match.Success)
+            if (nodeMatch.Success)
             {
-                string nodeId = match.Groups["node"].Value;
-                string prop = match.Groups["prop"].Value;
+                string nodeName = nodeMatch.Groups["node"].Value;
+                string prop = nodeMatch.Groups["prop"].Value;
                 // In the two-part form, GlobalVariablesKey as the node means prop is a variable
                 // name, and that variable's Value entry is returned.
-                if (nodeId == GlobalVariablesKey)
+                if (nodeName == GlobalVariablesKey)
                 {
                     return GetValue(GlobalVariablesKey, prop, "Value");
                 }
                 else
                 {
-                    return GetValue(FlowId, nodeId, prop);
+                    return GetValue(graphId, nodeName, prop);
                 }
             }
-            else if (match2.Success)
+            else if (flowMatch.Success)
             {
-                string nodFlowId = match2.Groups["flow"].Value;
-                string nodeId = match2.Groups["node"].Value;
-                string prop = match2.Groups["prop"].Value;
+                string flowId = flowMatch.Groups["flow"].Value;
+                string nodeName = flowMatch.Groups["node"].Value;
+                string prop = flowMatch.Groups["prop"].Value;
                 // In the three-part form, the third segment picks the Value, DataType or Note of
                 // the global variable.
-                if (nodFlowId == GlobalVariablesKey)
+                if (flowId == GlobalVariablesKey)
                 {
-                    return GetValue(GlobalVariablesKey, nodeId, prop);
+                    return GetValue(GlobalVariablesKey, nodeName, prop);
                 }
 
-                return GetValue(nodFlowId,nodeId, prop);
+                return GetValue(flowId,nodeName, prop);
              
             }
             return formula;

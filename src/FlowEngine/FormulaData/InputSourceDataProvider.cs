@@ -31,12 +31,12 @@ namespace BelreTo.FlowEngine.FormulaData
                 if (parentModel == null)
                     return result;
                 
-                string id = parentModel.FlowId;
-                string include = parentModel.NodeName;
+                string flowId = parentModel.FlowId;
+                string groupNodeName = parentModel.NodeName;
                 var registry = PluginLoader.Instance.SelectFlow?.Registry ?? ResultRegistry.Debug;
-                registry.GetFlowResults(id, out var flow);
+                registry.GetFlowResults(flowId, out var flow);
                 // 组合模块不 能 在 组合模块下看自己的参数
-                flow.DeleteIfExistsKey(include);
+                flow.DeleteIfExistsKey(groupNodeName);
 
                 if (propertyItem.Value == null) propertyItem.Value = new object();
                 Type targetType = propertyItem.Value.GetType();
